@@ -30,7 +30,7 @@ public static class InstallerCore
 {
     // Size in bytes (16,777,216).
     public const int Limit = 16 * 1024 * 1024;
-    public const string Base = "https://zenmevex.com/api/members/";
+    public static readonly string Base = Environment.GetEnvironmentVariable("MEMBERS_API") ?? "https://zenmevex.com/api/members/";
     public static readonly string[] Files = new[] {
         "ZenmevexKVM.exe",
         "ZenmevexKVM.MCP.exe",

@@ -1,14 +1,16 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using Microsoft.Win32;
 using Xunit;
 
 public class InstallerTests
 {
-    static string Root([CallerFilePath] string file = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..")); }
+    internal static string Root([CallerFilePath] string file = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..")); }
     static readonly string Payload = Path.Combine(Root(), "stubs", "kvm-win-x64.kvmpayload");
 
     static int Main(out string output, params string[] args)
@@ -39,6 +41,32 @@ public class InstallerTests
         try { Assert.Equal(1, Main(out output, "--validate-payload", copy)); }
         finally { File.Delete(copy); }
         Assert.DoesNotContain("PASS", output);
+    }
+
+    // Runs on the drive that stubs/start --tests prepares, as root and with a display, as the window's elevated step.
+    [Fact]
+    public void ApplyInstallsThePayloadAndItsUninstallEntry()
+    {
+        const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ZenmevexKVM";
+        Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
+        var drive = Path.Combine(Root(), "tests", "bin", "drive");
+        var start = new ProcessStartInfo("mono", "\"" + typeof(Setup).Assembly.Location + "\" --apply \"" + Payload + "\" S-1-5-21-1-2-3-1001 auto")
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = drive };
+        string output;
+        using (var process = Process.Start(start))
+        {
+            output = process.StandardOutput.ReadToEnd(); process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+        }
+        Assert.Contains("authorized S-1-5-21-1-2-3-1001", output);
+        var destination = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Zenmevex", "KVM");
+        foreach (var file in InstallerCore.Files.Concat(new[] { "Uninstall.exe" }))
+            Assert.True(File.Exists(Path.Combine(drive, destination, file)), file);
+        using (var key = Registry.LocalMachine.OpenSubKey(UninstallKey))
+        {
+            Assert.Equal("1.0.0", key.GetValue("DisplayVersion"));
+            Assert.Equal("\"" + Path.Combine(destination, "Uninstall.exe") + "\" --uninstall", key.GetValue("UninstallString"));
+        }
     }
 
     static string Hash(byte[] bytes)

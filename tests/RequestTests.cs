@@ -1,19 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 using Xunit;
 
 // Runs against the members API stand-in that MEMBERS_API points at (stubs/start --tests).
 public class RequestTests
 {
-    static string Root([CallerFilePath] string file = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..")); }
     const string Member = "member@example.com";
 
     static string MailedCode()
     {
-        return File.ReadLines(Path.Combine(Root(), "stubs", "outbox.txt")).Last(line => line.StartsWith(Member + " ")).Split(' ')[1];
+        return File.ReadLines(Path.Combine(InstallerTests.Root(), "stubs", "outbox.txt")).Last(line => line.StartsWith(Member + " ")).Split(' ')[1];
     }
 
     static void SendCode(string email, string version)
@@ -35,7 +33,7 @@ public class RequestTests
     {
         SendCode(Member, "1.0.0");
         var payload = Download(MailedCode());
-        var manifest = new JavaScriptSerializer().Deserialize<PayloadManifest>(File.ReadAllText(Path.Combine(Root(), "src", "installer-manifest.json")));
+        var manifest = new JavaScriptSerializer().Deserialize<PayloadManifest>(File.ReadAllText(Path.Combine(InstallerTests.Root(), "src", "installer-manifest.json")));
         try { InstallerCore.Extract(payload, manifest, null); }
         finally { File.Delete(payload); }
     }

@@ -429,12 +429,13 @@ public sealed class Setup : Form
     async Task Install()
     {
         Busy(true);
+        string payload = null;
         try
         {
             var address = Address();
             var number = code.Text.Trim();
             if (!Regex.IsMatch(number, "\\A[0-9]{6}\\z")) throw new IOException("인증번호 6자리를 입력하세요.");
-            var payload = Path.Combine(Path.GetTempPath(), "zenmevex-kvm-" + Guid.NewGuid().ToString("N") + ".kvmpayload");
+            payload = Path.Combine(Path.GetTempPath(), "zenmevex-kvm-" + Guid.NewGuid().ToString("N") + ".kvmpayload");
             // Read before elevation, because the elevated process may run under a different
             // account. The script then authorizes the signed-in user.
             var sid = WindowsIdentity.GetCurrent().User.Value;
@@ -447,9 +448,6 @@ public sealed class Setup : Form
                 InstallerCore.Extract(payload, Manifest, null);
                 return Elevate("--apply " + Quote(payload) + " " + sid + (auto ? " auto" : " manual"));
             });
-            // The temporary package is removed once the elevated step has returned, whatever its
-            // result.
-            try { File.Delete(payload); } catch { }
             if (result != 0) throw new IOException("설치 또는 권한 동의를 완료하지 못했습니다.");
             // Runs in this non-elevated process, so it acts as the signed-in user after the
             // elevated install.
@@ -461,6 +459,12 @@ public sealed class Setup : Form
                 "설치 완료", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception exception) { MessageBox.Show(exception.Message, "설치 실패", MessageBoxButtons.OK, MessageBoxIcon.Error); }
-        finally { Busy(false); }
+        finally
+        {
+            // The temporary package is removed whatever the result, also after a failed download,
+            // a refused package or a cancelled prompt.
+            try { if (payload != null) File.Delete(payload); } catch { }
+            Busy(false);
+        }
     }
 }

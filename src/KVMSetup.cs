@@ -463,7 +463,7 @@ public sealed class Setup : Form
         {
             // The temporary package is removed whatever the result, also after a failed download,
             // a refused package or a cancelled prompt.
-            try { if (payload != null) File.Delete(payload); } catch { }
+            try { File.Delete(payload); } catch { }
             Busy(false);
         }
     }
